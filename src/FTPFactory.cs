@@ -88,8 +88,8 @@ namespace ArcUpdater
         CheckedListBox clbDownloadItems;
         Boolean bListDownload;
         System.Text.Encoding ASCII = System.Text.Encoding.ASCII;
-        String sMissingFiles = @"Bin\MissingFiles";
-        String sZipFolder = @"Bin\Zipped";
+        String sMissingFiles = Path.Combine("Bin", "MissingFiles");
+        String sZipFolder = Path.Combine("Bin", "Zipped");
         System.Data.DataTable dtFtpCodes;
         Boolean bAfterSelfUpdate = false;
 
@@ -111,7 +111,7 @@ namespace ArcUpdater
                 debug = false;         // we don't want debug information
                 logined = false;       // we are not logged in
 
-                Directory.SetCurrentDirectory(Path.Combine(Application.StartupPath, @"..\"));
+                Directory.SetCurrentDirectory(Path.Combine(Application.StartupPath, ".."));
 
                 dtFtpCodes = new DataTable();
 
@@ -993,7 +993,7 @@ namespace ArcUpdater
                 login();
             }
 
-            sendCommand("DELETE " + fileName);
+            sendCommand("DELE " + fileName);
             if (retValue != 250)
             {
                 WriteLog("FTP Error code " + retValue.ToString());
@@ -1038,7 +1038,7 @@ namespace ArcUpdater
             }
 
             sendCommand("MKD " + dirName);
-            if (retValue != 250)
+            if (retValue != 250 && retValue != 257)
             {
                 WriteLog("FTP Error code " + retValue.ToString());
                 bDownloaded = false;
@@ -1512,7 +1512,7 @@ namespace ArcUpdater
                                     }
                                 }
 
-                                if (sName.Trim().ToLower() == @"bin\" + sCulture.Trim() + @"\update.resources.dll")
+                                if (sName.Trim().ToLower() == @"bin\" + sCulture.Trim().ToLower() + @"\update.resources.dll")
                                 {
                                     if (sLine.Split('|').Length > 1)
                                     {
@@ -1810,9 +1810,10 @@ namespace ArcUpdater
                         && !sSplitLine[0].ToUpper().Contains(@"BIN\IONIC.ZIP.DLL") && !sSplitLine[0].ToUpper().Contains(@"BIN\FTPLIB.DLL") 
                         && !sSplitLine[0].ToUpper().Contains(@"\UPDATE.RESOURCES.DLL"))
                     {
-                        if (File.Exists(sSplitLine[0]))
+                        String sLocalFile = sSplitLine[0].Replace('\\', Path.DirectorySeparatorChar);
+                        if (File.Exists(sLocalFile))
                         {
-                            sLocalMD5 = GetMD5HashFromFile(sSplitLine[0]);
+                            sLocalMD5 = GetMD5HashFromFile(sLocalFile);
                             if (sLocalMD5 != sSplitLine[1])
                             {
                                 sWrite = sSplitLine[0];
@@ -2123,22 +2124,22 @@ namespace ArcUpdater
 
                     String sTemp = "";
 
-                    if (File.Exists("Bin\\" + sServerFileList))
+                    if (File.Exists(Path.Combine("Bin", sServerFileList)))
                     {
-                        File.Delete("Bin\\" + sServerFileList);
+                        File.Delete(Path.Combine("Bin", sServerFileList));
                         WriteLog("Deleted Bin\\" + sServerFileList);
                     }
 
                     lRemoteFileSize = this.getFileSize(sServerFileList);
 
-                    this.download(sServerFileList, "Bin\\" + sServerFileList);
+                    this.download(sServerFileList, Path.Combine("Bin", sServerFileList));
 
 
 
                     label2.Text = mgr.GetString("s26", ci);
                     Application.DoEvents();
 
-                    sServerFileList = "Bin\\" + sServerFileList;
+                    sServerFileList = Path.Combine("Bin", sServerFileList);
 
                     FileInfo fiServerList = new FileInfo(sServerFileList);
                     Int32 i;

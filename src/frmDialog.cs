@@ -50,12 +50,12 @@ namespace ArcUpdater
                 string sBaseDir;
                 // The following steps use ARCUSER, ARCALIB and RESOURCE relative to the folder
                 // above the executable.
-                Directory.SetCurrentDirectory(Path.Combine(Application.StartupPath, @"..\"));
+                Directory.SetCurrentDirectory(Path.Combine(Application.StartupPath, ".."));
                 sBaseDir = Directory.GetCurrentDirectory();
 
-                if (!Directory.Exists(Path.Combine(sBaseDir, @"ARCUSER\USERDEF")))
+                if (!Directory.Exists(Path.Combine(sBaseDir, "ARCUSER", "USERDEF")))
                 {
-                    Directory.CreateDirectory(Path.Combine(sBaseDir, @"ARCUSER\USERDEF"));
+                    Directory.CreateDirectory(Path.Combine(sBaseDir, "ARCUSER", "USERDEF"));
                 }
 
                 if (cbRegular.Checked) UpdateRegular();
@@ -94,23 +94,23 @@ namespace ArcUpdater
             try
             {
                 string sBaseDir;
-                Directory.SetCurrentDirectory(Path.Combine(Application.StartupPath, @"..\"));
+                Directory.SetCurrentDirectory(Path.Combine(Application.StartupPath, ".."));
                 sBaseDir = Directory.GetCurrentDirectory();
                 // These are relative paths. They resolve against the current directory, which was
                 // set just above to the parent of the startup folder.
-                DirectoryInfo diToMove = new DirectoryInfo(@"ARCALIB\TEMPLATE");
+                DirectoryInfo diToMove = new DirectoryInfo(Path.Combine("ARCALIB", "TEMPLATE"));
                 // The old folder is renamed with the timestamp taken when the dialog loaded, for
                 // example TEMPLATE_20240307_090502, so the backup matches the stamp shown in
                 // txtUpdText. If TEMPLATE does not exist, MoveTo throws and nothing is copied.
                 string sDirName = diToMove.FullName + "_" + this.sDateTimeNow;
                 diToMove.MoveTo(sDirName);
 
-                diToMove = new DirectoryInfo(@"ARCALIB\TEMPLATE");
+                diToMove = new DirectoryInfo(Path.Combine("ARCALIB", "TEMPLATE"));
                 if (!diToMove.Exists)
                 {
                     diToMove.Create();
                 }
-                DirectoryInfo source = new DirectoryInfo(@"RESOURCE\TEMPLATE");
+                DirectoryInfo source = new DirectoryInfo(Path.Combine("RESOURCE", "TEMPLATE"));
                 CopyAll(source, diToMove);
             }
             catch (Exception ex)
@@ -169,9 +169,9 @@ namespace ArcUpdater
 
                 if (!string.IsNullOrEmpty(this.txtRegular.Text))
                 {
-                    Directory.SetCurrentDirectory(Path.Combine(Application.StartupPath, @"..\"));
+                    Directory.SetCurrentDirectory(Path.Combine(Application.StartupPath, ".."));
                     sBaseDir = Directory.GetCurrentDirectory();
-                    sUSERDEF_DIR = Path.Combine(sBaseDir, @"ARCUSER\USERDEF\");
+                    sUSERDEF_DIR = Path.Combine(sBaseDir, "ARCUSER", "USERDEF") + Path.DirectorySeparatorChar;
                     sRegular = this.txtRegular.Text.Trim();
 
                     bool bCheckFileExists = false;
@@ -179,12 +179,12 @@ namespace ArcUpdater
                     // existing files, while Cancel clears the name and keeps the dialog open.
                     while (bCheckFileExists == false)
                     {
-                        _OLD_PATH_FILE = Path.Combine(sBaseDir, @"ARCUSER\USERDEF\" + sRegular + ".pop");
-                        sRegularTempl = Path.Combine(sBaseDir, @"ARCUSER\arcplus.pop");
+                        _OLD_PATH_FILE = Path.Combine(sBaseDir, "ARCUSER", "USERDEF", sRegular + ".pop");
+                        sRegularTempl = Path.Combine(sBaseDir, "ARCUSER", "arcplus.pop");
                         // A name counts as taken if it appears in the first line of any file in
                         // USERDEF (case-insensitive substring, so "bob" also matches "BOBBY"), or
                         // if either of its two target files already exists.
-                        if (TextExistsInFiles(sRegular, sUSERDEF_DIR) || (File.Exists(_OLD_PATH_FILE)) || File.Exists(Path.Combine(sBaseDir, @"ARCUSER\" + sRegular + "_third.pop")))
+                        if (TextExistsInFiles(sRegular, sUSERDEF_DIR) || (File.Exists(_OLD_PATH_FILE)) || File.Exists(Path.Combine(sBaseDir, "ARCUSER", sRegular + "_third.pop")))
                         {
                             //ERROR: FILE ALREADY EXISTS!;
                             DialogResult userOption = MessageBox.Show(mgr.GetString("s39",ci) + "\n\n" +
@@ -244,8 +244,8 @@ namespace ArcUpdater
                             sr.Dispose();
                             sw.Close();
                             sw.Dispose();
-                            FileInfo fi = new FileInfo(Path.Combine(sBaseDir, @"ARCUSER\arcplus_third.pop"));
-                            fi.CopyTo(Path.Combine(sBaseDir, @"ARCUSER\" + sRegular + @"_third.pop"), true);
+                            FileInfo fi = new FileInfo(Path.Combine(sBaseDir, "ARCUSER", "arcplus_third.pop"));
+                            fi.CopyTo(Path.Combine(sBaseDir, "ARCUSER", sRegular + @"_third.pop"), true);
                         }
                         catch (Exception ex)
                         {
@@ -255,10 +255,10 @@ namespace ArcUpdater
                         //Update the original arcplus.pop and arcplus_third.pop
                         try
                         {
-                            FileInfo fi = new FileInfo(Path.Combine(sBaseDir, @"RESOURCE\ARCUSER\arcplus.pop"));
-                            fi.CopyTo(Path.Combine(sBaseDir, @"ARCUSER\arcplus.pop"), true);
-                            fi = new FileInfo(Path.Combine(sBaseDir, @"RESOURCE\ARCUSER\arcplus_third.pop"));
-                            fi.CopyTo(Path.Combine(sBaseDir, @"ARCUSER\arcplus_third.pop"), true);
+                            FileInfo fi = new FileInfo(Path.Combine(sBaseDir, "RESOURCE", "ARCUSER", "arcplus.pop"));
+                            fi.CopyTo(Path.Combine(sBaseDir, "ARCUSER", "arcplus.pop"), true);
+                            fi = new FileInfo(Path.Combine(sBaseDir, "RESOURCE", "ARCUSER", "arcplus_third.pop"));
+                            fi.CopyTo(Path.Combine(sBaseDir, "ARCUSER", "arcplus_third.pop"), true);
                         }
                         catch (Exception ex)
                         {
