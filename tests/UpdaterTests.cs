@@ -125,16 +125,12 @@ public class UpdaterTests
             WaitForLog("UnZipped File");
             for (int i = 0; i < 60 && !Log.Contains("Culture set to"); i++) Click("Update", 464, 376);
             for (int i = 0; i < 60 && !updater.HasExited; i++) Click("Update finished", 389, 335);
-            Assert.True(updater.HasExited || Kill(updater));
+            bool exited = updater.HasExited;
+            if (!exited) updater.Kill();
+            Assert.True(exited);
             Assert.Equal(0, updater.ExitCode);
             Assert.Contains("Exit Clicked", Log);
         }
-    }
-
-    static bool Kill(System.Diagnostics.Process p)
-    {
-        p.Kill();
-        return false;
     }
 
     static void Click(string window, int x, int y)
