@@ -211,26 +211,34 @@ namespace ArcUpdater
 
         void WriteLog(String sLogLine)
         {
-            try
+            lock (this)
             {
-                if (!sLogLine.Contains("213")) //Suppress this log entry, accounts for 6000+ lines in log file
+                try
                 {
-                    String sPath = Path.Combine(Application.StartupPath, "SelectiveUpdate.log");
-                    StreamWriter sw = new StreamWriter(sPath, true, System.Text.Encoding.Default);
-                    String sLine = DateTime.Now.Day.ToString().PadLeft(2, '0') + "\\" + DateTime.Now.Month.ToString().PadLeft(2, '0') + "\\" + DateTime.Now.Year.ToString() +
-                            "|" + DateTime.Now.TimeOfDay.Hours.ToString().PadLeft(2, '0') +
-                            ":" + DateTime.Now.TimeOfDay.Minutes.ToString().PadLeft(2, '0') +
-                            ":" + DateTime.Now.TimeOfDay.Seconds.ToString().PadLeft(2, '0') +
-                            ":" + DateTime.Now.TimeOfDay.Milliseconds.ToString().PadLeft(3, '0') + "|";
-                    sw.WriteLine(sLine + sLogLine);
+                    if (!sLogLine.Contains("213")) //Suppress this log entry, accounts for 6000+ lines in log file
+                    {
+                        String sPath = Path.Combine(Application.StartupPath, "SelectiveUpdate.log");
+                        StreamWriter sw = new StreamWriter(sPath, true, System.Text.Encoding.Default);
+                        String sLine = DateTime.Now.Day.ToString().PadLeft(2, '0') + "\\" + DateTime.Now.Month.ToString().PadLeft(2, '0') + "\\" + DateTime.Now.Year.ToString() +
+                                "|" + DateTime.Now.TimeOfDay.Hours.ToString().PadLeft(2, '0') +
+                                ":" + DateTime.Now.TimeOfDay.Minutes.ToString().PadLeft(2, '0') +
+                                ":" + DateTime.Now.TimeOfDay.Seconds.ToString().PadLeft(2, '0') +
+                                ":" + DateTime.Now.TimeOfDay.Milliseconds.ToString().PadLeft(3, '0') + "|";
+                        sw.WriteLine(sLine + sLogLine);
 
-                    sw.Dispose();
+                        sw.Dispose();
+                    }
                 }
-            }
-            catch (Exception exc)
-            {
-                WriteLog(exc.Message + " - WriteLog");
-                WriteLog("******************************  Exception  *******************************");
+                catch (Exception exc)
+                {
+                    if (iLogAttempts == 0)
+                    {
+                        iLogAttempts++;
+                        WriteLog(exc.Message + " - WriteLog");
+                        WriteLog("******************************  Exception  *******************************");
+                        iLogAttempts--;
+                    }
+                }
             }
             
         }
@@ -374,7 +382,7 @@ namespace ArcUpdater
 
                 cSocket = createDataSocket();
                 sendCommand("NLST " + mask);
-                if (!(retValue == 150 || retValue == 125))
+                if (!(retValue == 150 || retValue == 125 || retValue == 226))
                 {
                     bDownloaded = false;
                     WriteLog("Connection error - " + GetFtpCode(retValue.ToString()));
@@ -397,7 +405,7 @@ namespace ArcUpdater
                 mess = mes.Split(seperator);
 
                 cSocket.Close();
-                readReply();
+                if (retValue != 226) readReply(); // the 226 may have come in one read with the 150
                 if (retValue != 226)
                 {
                     WriteLog("Download Failed - Ftp Code " + GetFtpCode(retValue.ToString()));
@@ -447,6 +455,7 @@ namespace ArcUpdater
         {
             try
             {
+                if (clientSocket != null) clientSocket.Close();
                 clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 IPEndPoint ep;
                 if (File.Exists(Path.Combine(Application.StartupPath, "altresolve.cfg")))
@@ -603,6 +612,7 @@ namespace ArcUpdater
 
         public void download(String remFileName, String locFileName, Boolean resume, int iClbPos = -1, Boolean bShowClb = false)
         {
+            FileStream outputStream = null;
             try
             {
                 if (!logined)
@@ -610,7 +620,7 @@ namespace ArcUpdater
                     login();
                 }
 
-                cSocket = createDataSocket();
+                Socket cSocket = createDataSocket();
                 setBinaryMode(true);
 
                 if (bFormShown && !bListDownload)
@@ -636,7 +646,7 @@ namespace ArcUpdater
                     WriteLog("Created local file " + locFileName);
                 }
 
-                FileStream outputStream = new FileStream(locFileName, FileMode.Open);
+                outputStream = new FileStream(locFileName, FileMode.Open);
 
                 Application.DoEvents();
 
@@ -684,10 +694,12 @@ namespace ArcUpdater
                 sendCommand("RETR " + remFileName);
 
                 Application.DoEvents();
-                if (!(retValue == 150 || retValue == 125))
+                if (!(retValue == 150 || retValue == 125 || retValue == 226))
                 {
                     WriteLog("Unable to download " + remFileName);
                     bDownloaded = false;
+                    outputStream.Close();
+                    cSocket.Close();
                     return;
                 }
 
@@ -710,7 +722,7 @@ namespace ArcUpdater
                     bytes = cSocket.Receive(buffer, buffer.Length, 0);
                     int i = 0;
                     int.TryParse(bytes.ToString(), out i);
-                    this.pbDownload.Value += i;
+                    this.pbDownload.Value = Math.Min(this.pbDownload.Value + i, this.pbDownload.Maximum);
                     outputStream.Write(buffer, 0, bytes);
                     
                     Application.DoEvents();
@@ -778,8 +790,9 @@ namespace ArcUpdater
                 }
 
                 outputStream.Close();
+                cSocket.Close();
 
-                readReply();
+                if (retValue != 226) readReply(); // the 226 may have come in one read with the 150
                 if (!(retValue == 226 || retValue == 250))
                 {
                     WriteLog("Download failed");
@@ -793,6 +806,7 @@ namespace ArcUpdater
             }
             catch 
             {
+                if (outputStream != null) outputStream.Close();
                 WriteLog("Download Exception");
                 bDownloaded = false;
                 clbDownloadItems.Visible = false;
@@ -1128,6 +1142,7 @@ namespace ArcUpdater
             }
             catch (Exception exc)
             {
+                retValue = 0;
                 WriteLog(exc.Message);
                 WriteLog("readReply Exception");
                 WriteLog("******************************  Exception  *******************************");
@@ -1993,6 +2008,8 @@ namespace ArcUpdater
                         WriteLog(excFile.Message);
                         WriteLog("Aborting thread.");
                         WriteLog("********************************************** Exception **********************************************");
+                        bDownloaded = false;
+                        continue;
 
                     }
                     String sTemp1 = "Downloaded " + sFullUrl;
@@ -2042,6 +2059,8 @@ namespace ArcUpdater
                         WriteLog(excFile.Message);
                         WriteLog("Aborting thread.");
                         WriteLog("********************************************** Exception **********************************************");
+                        bDownloaded = false;
+                        continue;
                     }
 
                     String sTemp1 = "Downloaded " + sFullUrl;
@@ -2307,9 +2326,12 @@ namespace ArcUpdater
                             WriteText(exc.Message);
                             WriteLog(exc.Message);
                             WriteLog("********************************************** Exception **********************************************");
+                            bDownloaded = false;
+                            k++;
                         }
                     }
 
+                    sr.Dispose();
                     this.pbDownload.Value = this.pbDownload.Maximum;
 
                     if (this.clbDownloadItems.Items.Count > 1)
@@ -2374,7 +2396,7 @@ namespace ArcUpdater
                 close();
             }
 
-            Environment.Exit(0);
+            Environment.Exit(Environment.ExitCode);
         }
 
         private void btnNext_Click(Object sender, System.EventArgs e)
@@ -2389,7 +2411,7 @@ namespace ArcUpdater
             }
             WriteLog("Exit Clicked");
             bAllowClose = true;
-            Environment.Exit(0);
+            Environment.Exit(Environment.ExitCode);
             this.Close();
             this.Close();
         }

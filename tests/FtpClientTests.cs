@@ -56,5 +56,10 @@ public class FtpClientTests
         Write(Local("part.txt"), "0123456789");
         ftp.upload("part.txt", true);
         Assert.Equal("XXXXX56789", File.ReadAllText(Path.Combine(Server, "part.txt")));
+
+        // More bytes than the fresh form's progress bar holds.
+        File.WriteAllText(Path.Combine(Server, "big.txt"), new string('b', 600));
+        ftp.download("big.txt");
+        Assert.Equal(600, new FileInfo(Local("big.txt")).Length);
     }
 }

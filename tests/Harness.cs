@@ -125,9 +125,9 @@ static class Harness
         return text;
     }
 
-    public static Process StartUpdater(string extra = "") =>
+    public static Process StartUpdater(string extra = "", string pass = null) =>
         Process.Start(new ProcessStartInfo(Path.Combine(Bin, "Update.exe"),
-            String.Format("127.0.0.1 {0} {1} {2} {3} en-GB {4}", FtpPort, User, Pass, DownloadPage, extra)) { UseShellExecute = false });
+            String.Format("127.0.0.1 {0} {1} {2} {3} en-GB {4}", FtpPort, User, pass ?? Pass, DownloadPage, extra)) { UseShellExecute = false });
 
     public static void WaitForLog(string text)
     {

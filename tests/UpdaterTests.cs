@@ -21,6 +21,13 @@ public class UpdaterTests
             Control c = Field<Control>(form, name);
             Assert.True(c.Width > 0 && c.Height > 0 && c.Right <= c.Parent.ClientSize.Width, name);
         }
+
+        // A log that cannot be opened is given up on, not retried until the stack overflows.
+        string log = Path.Combine(Bin, "SelectiveUpdate.log");
+        File.Delete(log);
+        Directory.CreateDirectory(log);
+        try { NewForm(); }
+        finally { Directory.Delete(log); }
     }
 
     [Fact]
@@ -70,16 +77,22 @@ public class UpdaterTests
         Assert.Equal(S("s12"), Field<Button>(form, "btnNext").Text);
     }
 
-    [Fact]
-    public void MissingZipIsLogged()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void MissingOrBrokenZipIsLoggedAndNotShownAsDone(bool broken)
     {
         Reset();
         File.Delete(Local(@"Data\gone.txt"));
         Publish("ServerFileList.cfg", @"Data\gone.txt", "gone");
         File.Delete(Path.Combine(Server, "Data--gone.txt.zip"));
-        RunForm();
-        Assert.Contains("Error downloading " + DownloadPage + "Data--gone.txt.zip", Log);
+        if (broken) File.WriteAllText(Path.Combine(Server, "Data--gone.txt.zip"), "not a zip");
+        FTPFactory form = RunForm();
+        File.Delete(Path.Combine(Bin, "Zipped", "Data--gone.txt.zip"));
+        Assert.Equal(broken, Log.Contains("Downloaded " + DownloadPage + "Data--gone.txt.zip"));
+        Assert.Equal(!broken, Log.Contains("Error downloading " + DownloadPage + "Data--gone.txt.zip"));
         Assert.False(File.Exists(Local(@"Data\gone.txt")));
+        Assert.Equal(S("s03"), Field<Label>(form, "label2").Text);
     }
 
     [Theory]
@@ -102,7 +115,7 @@ public class UpdaterTests
             {
                 Assert.True(updater.WaitForExit(60000));
                 Assert.Equal(0, updater.ExitCode);
-                for (int i = 0; i < 100 && !File.Exists(args); i++) System.Threading.Thread.Sleep(100);
+                for (int i = 0; i < 100 && !(File.Exists(args) && File.ReadAllText(args).Length > 0); i++) System.Threading.Thread.Sleep(100);
                 Assert.Equal("127.0.0.1 " + User + " " + Pass + " . -UPDATE.EXE", File.ReadAllText(args).Trim());
             }
             else
@@ -114,21 +127,26 @@ public class UpdaterTests
         }
     }
 
-    [Fact]
-    public void FinishOpensTheDialogThenExits()
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void FinishOpensTheDialogAfterAGoodUpdateThenExitsWithItsCode(bool good)
     {
         Reset();
+        Application.DoEvents(); // dialogs that earlier tests closed leave the screen, so the clicks find the updater's
         File.Delete(Local(@"Data\fin.txt"));
         Publish("ServerFileList.cfg", @"Data\fin.txt", "fin");
-        using (var updater = StartUpdater())
+        using (var updater = StartUpdater("", good ? Pass : "wrong"))
         {
-            WaitForLog("UnZipped File");
-            for (int i = 0; i < 60 && !Log.Contains("Culture set to"); i++) Click("Update", 464, 376);
-            for (int i = 0; i < 60 && !updater.HasExited; i++) Click("Update finished", 389, 335);
+            WaitForLog(good ? "UnZipped File" : S("s30"));
+            for (int i = 0; i < 60 && good && !Log.Contains("Culture set to"); i++) Click("Update", 464, 376);
+            for (int i = 0; i < 60 && !updater.HasExited; i++)
+                if (good) Click("Update finished", 389, 335); else Click("Update", 464, 376);
             bool exited = updater.HasExited;
             if (!exited) updater.Kill();
             Assert.True(exited);
-            Assert.Equal(0, updater.ExitCode);
+            Assert.Equal(good, updater.ExitCode == 0);
+            Assert.Equal(good, Log.Contains("Culture set to"));
             Assert.Contains("Exit Clicked", Log);
         }
     }
