@@ -212,13 +212,15 @@ namespace ArcUpdater
                     }
                     if (bCheckFileExists)
                     {
+                        StreamReader sr = null;
+                        StreamWriter sw = null;
                         try
                         {
                             // The personal profile is built from the current ARCUSER\arcplus.pop.
                             // This must happen before the block below overwrites that file with
                             // the copy from RESOURCE.
-                            StreamReader sr = new StreamReader(sRegularTempl, System.Text.Encoding.Default, true);
-                            StreamWriter sw = new StreamWriter(_OLD_PATH_FILE, false, System.Text.Encoding.Default);
+                            sr = new StreamReader(sRegularTempl, System.Text.Encoding.Default, true);
+                            sw = new StreamWriter(_OLD_PATH_FILE, false, System.Text.Encoding.Default);
 
                             int iLine = 0;
                             while (sr.EndOfStream == false)
@@ -230,7 +232,7 @@ namespace ArcUpdater
                                 // everything from the first ';' up to but not including the final
                                 // character. For example, "P%arcplus;1;" with the name "bob"
                                 // becomes "P%bob;1". A first line without ';' throws here, and the
-                                // catch below reports the error.
+                                // catch below reports the error and leaves arcplus.pop as it is.
                                 if (iLine == 1)
                                 {
                                     int ix = sLine.IndexOf('%');
@@ -249,8 +251,11 @@ namespace ArcUpdater
                         }
                         catch (Exception ex)
                         {
+                            if (sr != null) sr.Dispose();
+                            if (sw != null) sw.Dispose();
                             MessageBox.Show(ex.Message);
                             WriteLog(ex.Message);
+                            return;
                         }
                         //Update the original arcplus.pop and arcplus_third.pop
                         try
@@ -370,7 +375,7 @@ namespace ArcUpdater
         {            
             // Only '-', '_', digits, ASCII letters and backspace get through. This keeps the name
             // usable as part of a file name. Every other key beeps and is swallowed.
-            int ikeyVal = Convert.ToInt16(e.KeyChar);
+            int ikeyVal = Convert.ToInt32(e.KeyChar);
             if ((ikeyVal == 45) ||//-
                 ((ikeyVal >= 48) && (ikeyVal <= 57)) ||//numbers
                 ((ikeyVal >= 65) && (ikeyVal <= 90)) ||//capital letters
@@ -417,7 +422,7 @@ namespace ArcUpdater
 
         /// <summary>
         /// The first line of culture.cfg in the startup folder overrides the "en-GB" default. If
-        /// the file is missing or unreadable, the default or whatever was read is kept.
+        /// the file is missing, empty or unreadable, the default or whatever was read is kept.
         /// </summary>
         private string GetCulture()
         {
@@ -428,7 +433,7 @@ namespace ArcUpdater
                 if (File.Exists(Path.Combine(sDir, "culture.cfg")))
                 {
                     StreamReader sr = new StreamReader(Path.Combine(sDir, "culture.cfg"), System.Text.Encoding.Default, true);
-                    sCulture = sr.ReadLine();
+                    sCulture = sr.ReadLine() ?? sCulture;
                     WriteLog("Value in culture.cfg is " + sCulture);
                     sr.Close();
                 }

@@ -39,6 +39,13 @@ public class DialogTests
         Assert.Equal("P%arcplus;2;\r\n", File.ReadAllText(Local(@"ARCUSER\arcplus.pop")));
         Assert.Equal("new third", File.ReadAllText(Local(@"ARCUSER\arcplus_third.pop")));
         Assert.True(dialog.IsDisposed);
+
+        // A profile that cannot be built (no ';' in the first line) leaves arcplus.pop as it was.
+        dialog = Open(true, "ann", false);
+        Write(Local(@"ARCUSER\arcplus.pop"), "P%arcplus\r\n");
+        Answer(DialogResult.OK);
+        Field<Button>(dialog, "btnOK").PerformClick();
+        Assert.Equal("P%arcplus\r\n", File.ReadAllText(Local(@"ARCUSER\arcplus.pop")));
     }
 
     [Theory]
@@ -72,13 +79,16 @@ public class DialogTests
         Assert.Equal("b", File.ReadAllText(Local(@"ARCALIB\TEMPLATE\sub\b.tpl")));
     }
 
-    [Fact]
-    public void OptionsEnableOkAndNameAndCancelCloses()
+    [Theory]
+    [InlineData("en-US", "en-US")]
+    [InlineData("", "en-GB")]
+    public void OptionsEnableOkAndNameAndCancelCloses(string cultureCfg, string culture)
     {
-        File.WriteAllText(Path.Combine(Bin, "culture.cfg"), "en-US");
-        frmDialog dialog = Open(false, "", false);
-        File.Delete(Path.Combine(Bin, "culture.cfg"));
-        Assert.Contains("Culture set to en-US", Log);
+        File.WriteAllText(Path.Combine(Bin, "culture.cfg"), cultureCfg);
+        frmDialog dialog;
+        try { dialog = Open(false, "", false); }
+        finally { File.Delete(Path.Combine(Bin, "culture.cfg")); }
+        Assert.Contains("Culture set to " + culture, Log);
         Button ok = Field<Button>(dialog, "btnOK");
         TextBox name = Field<TextBox>(dialog, "txtRegular");
         Assert.False(ok.Enabled || name.Enabled);
@@ -98,11 +108,11 @@ public class DialogTests
     {
         frmDialog dialog = Open(true, "", false);
         MethodInfo onKeyPress = typeof(Control).GetMethod("OnKeyPress", BindingFlags.NonPublic | BindingFlags.Instance);
-        foreach (char c in "aZ7-_\b* ")
+        foreach (char c in "aZ7-_\b* \uAC00")
         {
             KeyPressEventArgs e = new KeyPressEventArgs(c);
             onKeyPress.Invoke(Field<TextBox>(dialog, "txtRegular"), new object[] { e });
-            Assert.True(e.Handled == (c == '*' || c == ' '), "key " + (int)c);
+            Assert.True(e.Handled == (c == '*' || c == ' ' || c == '\uAC00'), "key " + (int)c);
         }
         dialog.Close();
     }
