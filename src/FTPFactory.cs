@@ -209,35 +209,33 @@ namespace ArcUpdater
           
         }
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)] // one writer at a time
         void WriteLog(String sLogLine)
         {
-            lock (this)
+            try
             {
-                try
+                if (!sLogLine.Contains("213")) //Suppress this log entry, accounts for 6000+ lines in log file
                 {
-                    if (!sLogLine.Contains("213")) //Suppress this log entry, accounts for 6000+ lines in log file
-                    {
-                        String sPath = Path.Combine(Application.StartupPath, "SelectiveUpdate.log");
-                        StreamWriter sw = new StreamWriter(sPath, true, System.Text.Encoding.Default);
-                        String sLine = DateTime.Now.Day.ToString().PadLeft(2, '0') + "\\" + DateTime.Now.Month.ToString().PadLeft(2, '0') + "\\" + DateTime.Now.Year.ToString() +
-                                "|" + DateTime.Now.TimeOfDay.Hours.ToString().PadLeft(2, '0') +
-                                ":" + DateTime.Now.TimeOfDay.Minutes.ToString().PadLeft(2, '0') +
-                                ":" + DateTime.Now.TimeOfDay.Seconds.ToString().PadLeft(2, '0') +
-                                ":" + DateTime.Now.TimeOfDay.Milliseconds.ToString().PadLeft(3, '0') + "|";
-                        sw.WriteLine(sLine + sLogLine);
+                    String sPath = Path.Combine(Application.StartupPath, "SelectiveUpdate.log");
+                    StreamWriter sw = new StreamWriter(sPath, true, System.Text.Encoding.Default);
+                    String sLine = DateTime.Now.Day.ToString().PadLeft(2, '0') + "\\" + DateTime.Now.Month.ToString().PadLeft(2, '0') + "\\" + DateTime.Now.Year.ToString() +
+                            "|" + DateTime.Now.TimeOfDay.Hours.ToString().PadLeft(2, '0') +
+                            ":" + DateTime.Now.TimeOfDay.Minutes.ToString().PadLeft(2, '0') +
+                            ":" + DateTime.Now.TimeOfDay.Seconds.ToString().PadLeft(2, '0') +
+                            ":" + DateTime.Now.TimeOfDay.Milliseconds.ToString().PadLeft(3, '0') + "|";
+                    sw.WriteLine(sLine + sLogLine);
 
-                        sw.Dispose();
-                    }
+                    sw.Dispose();
                 }
-                catch (Exception exc)
+            }
+            catch (Exception exc)
+            {
+                if (iLogAttempts == 0)
                 {
-                    if (iLogAttempts == 0)
-                    {
-                        iLogAttempts++;
-                        WriteLog(exc.Message + " - WriteLog");
-                        WriteLog("******************************  Exception  *******************************");
-                        iLogAttempts--;
-                    }
+                    iLogAttempts++;
+                    WriteLog(exc.Message + " - WriteLog");
+                    WriteLog("******************************  Exception  *******************************");
+                    iLogAttempts--;
                 }
             }
             
