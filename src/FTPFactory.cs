@@ -399,8 +399,7 @@ namespace ArcUpdater
                     }
                 }
 
-                char[] seperator = { '\n' };
-                mess = mes.Split(seperator);
+                mess = mes.Split('\n');
 
                 cSocket.Close();
                 if (retValue != 226) readReply(); // the 226 may have come in one read with the 150
@@ -701,7 +700,6 @@ namespace ArcUpdater
                     return;
                 }
 
-                int cnt = 0;
                 if (!bListDownload)
                 {
                     WriteLog(mgr.GetString("s16", ci));
@@ -711,16 +709,12 @@ namespace ArcUpdater
                 Int32 iSpinMod = 0;
                 String sSpinner = "|";
 
-                double iFileMaxSize = Math.Round(System.Convert.ToDouble(this.pbDownload.Maximum), 0);
+                double iFileMaxSize = this.pbDownload.Maximum;
 
                 do
                 {
-                    cnt++;
-
                     bytes = cSocket.Receive(buffer, buffer.Length, 0);
-                    int i = 0;
-                    int.TryParse(bytes.ToString(), out i);
-                    this.pbDownload.Value = Math.Min(this.pbDownload.Value + i, this.pbDownload.Maximum);
+                    this.pbDownload.Value = Math.Min(this.pbDownload.Value + bytes, this.pbDownload.Maximum);
                     outputStream.Write(buffer, 0, bytes);
                     
                     Application.DoEvents();
@@ -734,7 +728,7 @@ namespace ArcUpdater
                             this.pbDownload.Value = Convert.ToInt32(outputStream.Position);
                         }
 
-                        Double iValue = Math.Round(System.Convert.ToDouble(pbDownload.Value), 0);
+                        Double iValue = pbDownload.Value;
 
                         int iPercDone = Convert.ToInt32(Math.Round(iValue/iFileMaxSize * 100, 0));
 
@@ -819,12 +813,10 @@ namespace ArcUpdater
 
         private String deExtend(String sFileName)
         {
-            String sRet = sFileName;
             try
             {
                 FileInfo fiFile = new FileInfo(sFileName);
-                sRet = fiFile.Name.Replace(fiFile.Extension, "");
-                sFileName = sRet;
+                sFileName = fiFile.Name.Replace(fiFile.Extension, "");
             }
             catch
             {
@@ -866,10 +858,7 @@ namespace ArcUpdater
                             Directory.CreateDirectory(sPath);
                         }
 
-                        int i = iSlashPos + 1;
-                        int j = sFileName.Length - iSlashPos;
-                        string sNewFileName = sFileName.Substring(i, j - 1);
-                        sFileName = sNewFileName;
+                        sFileName = sFileName.Substring(iSlashPos + 1);
                     }
                     else
                     {
@@ -1185,8 +1174,7 @@ namespace ArcUpdater
                     }
                 }
 
-                char[] seperator = { '\n' };
-                string[] mess = mes.Split(seperator);
+                string[] mess = mes.Split('\n');
 
                 if (mes.Length > 2)
                 {
@@ -1231,7 +1219,7 @@ namespace ArcUpdater
                     WriteLog("Command: " + command);
                 }
 
-                Byte[] cmdBytes = System.Text.Encoding.ASCII.GetBytes((command + "\r\n").ToCharArray());
+                Byte[] cmdBytes = System.Text.Encoding.ASCII.GetBytes(command + "\r\n");
                 clientSocket.Send(cmdBytes, cmdBytes.Length, 0);
                 readReply();
 
@@ -1817,8 +1805,6 @@ namespace ArcUpdater
                     String sLocalMD5;
                     String[] sSplitLine = sLine.Split('|');
 
-                    String sWrite = "";
-
                     if (!sSplitLine[0].ToUpper().Contains(@"BIN\UPDATE.EXE") && !sSplitLine[0].ToUpper().Contains(@"BIN\SELECTIVEUPDATE.LOG")
                         && !sSplitLine[0].ToUpper().Contains(@"BIN\IONIC.ZIP.DLL") && !sSplitLine[0].ToUpper().Contains(@"BIN\FTPLIB.DLL") 
                         && !sSplitLine[0].ToUpper().Contains(@"\UPDATE.RESOURCES.DLL"))
@@ -1829,8 +1815,7 @@ namespace ArcUpdater
                             sLocalMD5 = GetMD5HashFromFile(sLocalFile);
                             if (sLocalMD5 != sSplitLine[1])
                             {
-                                sWrite = sSplitLine[0];
-                                sw.WriteLine(sWrite);
+                                sw.WriteLine(sSplitLine[0]);
                             }
                         }
                         else
@@ -1851,7 +1836,7 @@ namespace ArcUpdater
             }
             catch
             {
-                WriteLog(String.Format("GetMissingFiles()"));
+                WriteLog("GetMissingFiles()");
                 WriteLog("******************************  Exception  *******************************");
                 Environment.ExitCode = -1;
             }
@@ -1963,19 +1948,14 @@ namespace ArcUpdater
             clbDownloadItems.BringToFront();
             clbDownloadItems.Visible = true;
 
-            Int32 iCount = clbDownloadItems.Items.Count;
-
-            int iUncheck = 0;
             int iLastChecked = GetLastCheckedItem();
-            iUncheck = GetIndexOfItem(text);
+            int iUncheck = GetIndexOfItem(text);
 
             Object temp = this.clbDownloadItems.Items[iUncheck];
             this.clbDownloadItems.Items.RemoveAt(iUncheck);
             this.clbDownloadItems.Items.Insert(iLastChecked, temp);
             this.clbDownloadItems.SetItemCheckState(iLastChecked, CheckState.Checked);
             this.SetLastCheckedItem();
-             
-            iCount = clbDownloadItems.Items.Count;
 
             if (this.pbDownload.Value < this.pbDownload.Maximum)
             {
@@ -2261,15 +2241,11 @@ namespace ArcUpdater
                     {
                         try
                         {
-                            String sCurrent = Directory.GetCurrentDirectory();
-                            sCurrent = sCurrent.Trim();
-
                             clbDownloadItems.Location = this.lbDialog.Location;
                             clbDownloadItems.Size = this.lbDialog.Size;
                             clbDownloadItems.BringToFront();
                             clbDownloadItems.Visible = true;
                             sTemp = sr.ReadLine().Replace(@"\", "--");
-                            String sTestName = sTemp;
 
                             FileInfo fiTempName = new FileInfo(sTemp);
                             String sZipPath = Path.Combine(sZipFolder, fiTempName.Name + ".zip");
@@ -2362,7 +2338,7 @@ namespace ArcUpdater
                 btnNext.Text = mgr.GetString("s12", ci);
                 label2.Text = mgr.GetString("s32", ci);
                 lbDialog.Items.Clear();
-                WriteLog(String.Format("DownloadAndExecute()"));
+                WriteLog("DownloadAndExecute()");
                 WriteLog("******************************  Exception  *******************************");
                 Environment.ExitCode = -1;
             }
@@ -2410,7 +2386,6 @@ namespace ArcUpdater
             WriteLog("Exit Clicked");
             bAllowClose = true;
             Environment.Exit(Environment.ExitCode);
-            this.Close();
             this.Close();
         }
     }
