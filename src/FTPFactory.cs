@@ -130,13 +130,13 @@ namespace ArcUpdater
         private String GetFtpCode(String sCode)
         {
             String sRet = sCode;
-            DataRow[] sreturn = dtFtpCodes.Select("code = '" + sCode + "'");
+            DataRow[] drCodes = dtFtpCodes.Select("code = '" + sCode + "'");
 
             try
             {
-                if (sreturn.Length > 0)
+                if (drCodes.Length > 0)
                 {
-                    sRet = sreturn[0][0].ToString().Trim() + " - " + sreturn[0][1].ToString().Trim();
+                    sRet = drCodes[0][0].ToString().Trim() + " - " + drCodes[0][1].ToString().Trim();
                 }
             }
             catch
@@ -709,7 +709,7 @@ namespace ArcUpdater
                 Int32 iSpinMod = 0;
                 String sSpinner = "|";
 
-                double iFileMaxSize = this.pbDownload.Maximum;
+                double dFileMaxSize = this.pbDownload.Maximum;
 
                 do
                 {
@@ -719,7 +719,7 @@ namespace ArcUpdater
                     
                     Application.DoEvents();
 
-                    String sTest = "";
+                    String sProgress = "";
                     if (iSpinMod%10 == 0)
                     {
                         if (bFormShown)
@@ -728,19 +728,19 @@ namespace ArcUpdater
                             this.pbDownload.Value = Convert.ToInt32(outputStream.Position);
                         }
 
-                        Double iValue = pbDownload.Value;
+                        Double dValue = pbDownload.Value;
 
-                        int iPercDone = Convert.ToInt32(Math.Round(iValue/iFileMaxSize * 100, 0));
+                        int iPercDone = Convert.ToInt32(Math.Round(dValue/dFileMaxSize * 100, 0));
 
                         if (!bListDownload || (bShowClb && iClbPos > -1))
                         {
                             if (bShowClb && iClbPos > -1)
                             {
-                                sTest = " " + iPercDone.ToString() + mgr.GetString("s18", ci) + "  " + sSpinner;
+                                sProgress = " " + iPercDone.ToString() + mgr.GetString("s18", ci) + "  " + sSpinner;
                             }
                             else
                             {
-                                sTest = mgr.GetString("s17", ci) + " " + iPercDone.ToString() + mgr.GetString("s18", ci) + "  " + sSpinner;
+                                sProgress = mgr.GetString("s17", ci) + " " + iPercDone.ToString() + mgr.GetString("s18", ci) + "  " + sSpinner;
                             }
 
                             switch (sSpinner)
@@ -766,7 +766,7 @@ namespace ArcUpdater
                             {
 
                                 lbDialog.Items.RemoveAt(iPos);
-                                lbDialog.Items.Insert(iPos, sTest);
+                                lbDialog.Items.Insert(iPos, sProgress);
                                 lbDialog.SelectedIndex = iPos;
                             }
                         }
@@ -1494,7 +1494,7 @@ namespace ArcUpdater
                         FileInfo fiSelfUpdateList = new FileInfo(sSelfUpdateList);
                         Int32 i = 0;
 
-                        String sMD5Zip = "";
+                        String sMd5ResDll = "";
                         if (fiSelfUpdateList.Length > 0)
                         {
                             StreamReader sr = new StreamReader(sSelfUpdateList);
@@ -1517,7 +1517,7 @@ namespace ArcUpdater
                                 {
                                     if (sLine.Split('|').Length > 1)
                                     {
-                                        sMD5Zip = sLine.Split('|')[1];
+                                        sMd5ResDll = sLine.Split('|')[1];
                                     }
                                 }
                             }
@@ -1600,7 +1600,7 @@ namespace ArcUpdater
                                 }
                             }
 
-                            if (sMd5.Trim() != sMD5Zip.Trim())
+                            if (sMd5.Trim() != sMd5ResDll.Trim())
                             {
                                 sParams = sParams + " -Update.resources.dll";
                                 bExit = true;
@@ -1885,8 +1885,8 @@ namespace ArcUpdater
             int iRet = 0;
             for (int i = 0; i < this.clbDownloadItems.Items.Count; i++)
             {
-                String sTest = clbDownloadItems.Items[i].ToString().Trim().ToUpper();
-                if (sTest == s.Trim().ToUpper() && clbDownloadItems.GetItemCheckState(i) == CheckState.Unchecked)
+                String sItem = clbDownloadItems.Items[i].ToString().Trim().ToUpper();
+                if (sItem == s.Trim().ToUpper() && clbDownloadItems.GetItemCheckState(i) == CheckState.Unchecked)
                 {
                     iRet = i;
                     break;
@@ -1990,13 +1990,12 @@ namespace ArcUpdater
                         continue;
 
                     }
-                    String sTemp1 = "Downloaded " + sFullUrl;
-                    WriteLog(sTemp1);
+                    WriteLog("Downloaded " + sFullUrl);
 
                     FileInfo fiTemp = new FileInfo(sFileName); 
 
-                    sTemp1 = this.deExtend(fiTemp.Name);
-                    this.clbDownloadItems.Invoke(new UpdateListBoxCallback(UpdateListBox), new Object[] { sTemp1 });
+                    String sItem = this.deExtend(fiTemp.Name);
+                    this.clbDownloadItems.Invoke(new UpdateListBoxCallback(UpdateListBox), new Object[] { sItem });
                 }
 
                 srSplit1.Dispose();
@@ -2041,13 +2040,12 @@ namespace ArcUpdater
                         continue;
                     }
 
-                    String sTemp1 = "Downloaded " + sFullUrl;
-                    WriteLog(sTemp1);
+                    WriteLog("Downloaded " + sFullUrl);
 
                     FileInfo fiTemp = new FileInfo(sFileName);
 
-                    sTemp1 = this.deExtend(fiTemp.Name);
-                    this.clbDownloadItems.Invoke(new UpdateListBoxCallback(UpdateListBox), new Object[] { sTemp1 });
+                    String sItem = this.deExtend(fiTemp.Name);
+                    this.clbDownloadItems.Invoke(new UpdateListBoxCallback(UpdateListBox), new Object[] { sItem });
                 }
 
                 srSplit2.Dispose();
@@ -2220,13 +2218,13 @@ namespace ArcUpdater
                     String[] sZipFiles = Directory.GetFiles(sZipFolder, "*.zip");
                     clbDownloadItems.Items.Clear();
                     StreamReader srTemp = new StreamReader(sMissingFiles, System.Text.Encoding.Default, true);
-                    String sTestFile = "";
+                    String sLine = "";
                     while (!srTemp.EndOfStream)
                     {
-                        sTestFile = srTemp.ReadLine();
-                        if (sTestFile.Length > 0)
+                        sLine = srTemp.ReadLine();
+                        if (sLine.Length > 0)
                         {
-                            clbDownloadItems.Items.Add(sTestFile, false);
+                            clbDownloadItems.Items.Add(sLine, false);
                             Application.DoEvents();
                         }
                     }
