@@ -78,9 +78,8 @@ namespace ArcUpdater
         /// </summary>
         private string GetCurrentTime()
         {
-            string sDateTime = "";
             //Year + Month + Day + HH + mm + SS
-            sDateTime = System.DateTime.Now.Year.ToString()
+            string sDateTime = System.DateTime.Now.Year.ToString()
                       + System.DateTime.Now.Month.ToString().PadLeft(2, '0')
                       + System.DateTime.Now.Day.ToString().PadLeft(2, '0')
                       + "_"
@@ -162,7 +161,7 @@ namespace ArcUpdater
             try
             {
                 string sRegular = "";
-                string _OLD_PATH_FILE = "";
+                string sUserDefFile = "";
                 string sRegularTempl = "";
                 string sBaseDir;
                 string sUSERDEF_DIR;
@@ -179,12 +178,12 @@ namespace ArcUpdater
                     // existing files, while Cancel clears the name and keeps the dialog open.
                     while (bCheckFileExists == false)
                     {
-                        _OLD_PATH_FILE = Path.Combine(sBaseDir, "ARCUSER", "USERDEF", sRegular + ".pop");
+                        sUserDefFile = Path.Combine(sBaseDir, "ARCUSER", "USERDEF", sRegular + ".pop");
                         sRegularTempl = Path.Combine(sBaseDir, "ARCUSER", "arcplus.pop");
                         // A name counts as taken if it appears in the first line of any file in
                         // USERDEF (case-insensitive substring, so "bob" also matches "BOBBY"), or
                         // if either of its two target files already exists.
-                        if (TextExistsInFiles(sRegular, sUSERDEF_DIR) || (File.Exists(_OLD_PATH_FILE)) || File.Exists(Path.Combine(sBaseDir, "ARCUSER", sRegular + "_third.pop")))
+                        if (TextExistsInFiles(sRegular, sUSERDEF_DIR) || (File.Exists(sUserDefFile)) || File.Exists(Path.Combine(sBaseDir, "ARCUSER", sRegular + "_third.pop")))
                         {
                             //ERROR: FILE ALREADY EXISTS!;
                             DialogResult userOption = MessageBox.Show(mgr.GetString("s39",ci) + "\n\n" +
@@ -220,7 +219,7 @@ namespace ArcUpdater
                             // This must happen before the block below overwrites that file with
                             // the copy from RESOURCE.
                             sr = new StreamReader(sRegularTempl, System.Text.Encoding.Default, true);
-                            sw = new StreamWriter(_OLD_PATH_FILE, false, System.Text.Encoding.Default);
+                            sw = new StreamWriter(sUserDefFile, false, System.Text.Encoding.Default);
 
                             int iLine = 0;
                             while (sr.EndOfStream == false)
@@ -403,14 +402,14 @@ namespace ArcUpdater
                 {
                     string sFileLog = Path.Combine(Application.StartupPath, @"SelectiveUpdate.log");
                     TextWriter tw = new StreamWriter(sFileLog, true);
-                    string sLogName = DateTime.Now.Day.ToString().PadLeft(2, '0') + @"\" +
+                    string sLogTime = DateTime.Now.Day.ToString().PadLeft(2, '0') + @"\" +
                                       DateTime.Now.Month.ToString().PadLeft(2, '0') + @"\" +
                                       DateTime.Now.Year.ToString() + "|" +
                                       DateTime.Now.TimeOfDay.Hours.ToString().PadLeft(2, '0') + ":" +
                                       DateTime.Now.TimeOfDay.Minutes.ToString().PadLeft(2, '0') + ":" +
                                       DateTime.Now.TimeOfDay.Seconds.ToString().PadLeft(2, '0') + ":" +
                                       DateTime.Now.TimeOfDay.Milliseconds.ToString().PadLeft(3, '0') + "|";
-                    tw.WriteLine(sLogName + sLogLine);
+                    tw.WriteLine(sLogTime + sLogLine);
                     tw.Close();
                 }
             }
